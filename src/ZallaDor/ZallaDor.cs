@@ -16,8 +16,9 @@ namespace ZallaDor
 {
     public partial class ZallaDor : Form
     {
-        private static string _coreclouddomain = "https://storage1.example/";
-        private static string _edgeclouddomain = "https://edge-cache.example/";
+        // The environment variables ZALLADOR_CORE_CLOUD and ZALLADOR_EDGE_CLOUD point the downloads at another server.
+        private static string _coreclouddomain = Environment.GetEnvironmentVariable("ZALLADOR_CORE_CLOUD") ?? "https://storage1.example/";
+        private static string _edgeclouddomain = Environment.GetEnvironmentVariable("ZALLADOR_EDGE_CLOUD") ?? "https://edge-cache.example/";
 
         private string _ftpuser = "<FTP_USER>";
         private string _ftppassword = "<FTP_PASSWORD>";
@@ -857,7 +858,7 @@ namespace ZallaDor
         private void startMimerio(string newdir)
         {
             ProcessStartInfo p = new ProcessStartInfo();
-            p.FileName = "MimeRio.exe";
+            p.FileName = newdir + "\\" + "MimeRio.exe";
             p.WorkingDirectory = newdir;
             p.WindowStyle = ProcessWindowStyle.Normal;
             
@@ -916,7 +917,7 @@ namespace ZallaDor
             }
 
             resetProgressBarPercent(progBar1);
-            alldir = Directory.GetDirectories(DesktopLinks.ProgramDataDirectory);
+            alldir = Directory.Exists(DesktopLinks.ProgramDataDirectory) ? Directory.GetDirectories(DesktopLinks.ProgramDataDirectory) : new string[0];
 
             i=0;
             resetProgressBarPercent(progBar1);
@@ -1604,11 +1605,18 @@ namespace ZallaDor
                 return false;
             }
 
-            DesktopLinks.DeleteInstallerStub();
+            // The stub that runs this install from the root folder stays where it is.
+            string sep = Path.DirectorySeparatorChar.ToString();
+            bool runningstub = mystubconf.Replace("\\", sep).Equals(DesktopLinks.InstallerStub.Replace("\\", sep), StringComparison.InvariantCultureIgnoreCase);
+
+            if (!runningstub)
+            {
+                DesktopLinks.DeleteInstallerStub();
+            }
 
             try
             {
-                if (!mystubconf.Equals(DesktopLinks.InstallerStub, StringComparison.InvariantCultureIgnoreCase))
+                if (!runningstub)
                 {
                     File.Copy(mystubconf, DesktopLinks.InstallerStub);
                 }
