@@ -417,7 +417,8 @@ namespace ZallaDor
 
         private void setLabelVisible(Label l, bool visible)
         {
-            if (l.InvokeRequired)
+            // The form's, as under Mono a hidden control that has no handle yet never requires Invoke.
+            if (InvokeRequired)
             {
                 delSetLabelVisible d = new delSetLabelVisible(setLabelVisible);
                 this.Invoke(d, new object[] { l, visible });
@@ -445,7 +446,8 @@ namespace ZallaDor
 
         private void setButtonEnabled(Button b, bool enabled)
         {
-            if (b.InvokeRequired)
+            // The form's, as under Mono a hidden control that has no handle yet never requires Invoke.
+            if (InvokeRequired)
             {
                 delSetButtonEnabled d = new delSetButtonEnabled(setButtonEnabled);
                 this.Invoke(d, new object[] { b, enabled });
@@ -459,7 +461,8 @@ namespace ZallaDor
 
         private void setButtonVisible(Button b, bool visible)
         {
-            if (b.InvokeRequired)
+            // The form's, as under Mono a hidden control that has no handle yet never requires Invoke.
+            if (InvokeRequired)
             {
                 delSetButtonVisible d = new delSetButtonVisible(setButtonVisible);
                 this.Invoke(d, new object[] { b, visible });

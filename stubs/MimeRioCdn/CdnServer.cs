@@ -29,26 +29,22 @@ namespace MimeRioCdn
             Url = "http://127.0.0.1:" + port + "/";
             _listener.Prefixes.Add(Url);
             _listener.Start();
-            new Thread(Listen) { IsBackground = true }.Start();
+            _listener.BeginGetContext(Answer, null);
         }
 
-        private void Listen()
+        private void Answer(IAsyncResult result)
         {
-            while (_listener.IsListening)
+            HttpListenerContext context;
+            try
             {
-                try
-                {
-                    HttpListenerContext context = _listener.GetContext();
-                    ThreadPool.QueueUserWorkItem(_ => Answer(context));
-                }
-                catch (Exception)
-                {
-                }
+                context = _listener.EndGetContext(result);
+                _listener.BeginGetContext(Answer, null);
             }
-        }
+            catch (Exception)
+            {
+                return;
+            }
 
-        private void Answer(HttpListenerContext context)
-        {
             HttpListenerResponse response = context.Response;
             string file = Path.GetFullPath(Path.Combine(_root, Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/')));
             string expected = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(User + ":" + Password));

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
+using System.Threading;
 using ProtoBuf;
 using ZallaDor.Base;
 
@@ -36,8 +37,8 @@ namespace MimeRioCdn
                 opts.TryGetValue("user", out server.User);
                 opts.TryGetValue("password", out server.Password);
                 Console.WriteLine("Serving release " + version + " of " + source + " from " + root + " at " + server.Url);
-                Console.WriteLine("Press Enter to stop.");
-                Console.ReadLine();
+                Console.WriteLine("Stop it with Ctrl+C.");
+                Thread.Sleep(Timeout.Infinite);
             }
         }
 
