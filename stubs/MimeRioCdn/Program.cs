@@ -8,7 +8,6 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Threading;
-using ProtoBuf;
 using ZallaDor.Base;
 
 namespace MimeRioCdn
@@ -54,19 +53,19 @@ namespace MimeRioCdn
             source = Path.GetFullPath(source).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 
             List<ReleaseFileList> list = new List<ReleaseFileList>();
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            using (SHA1 sha1 = SHA1.Create())
             {
-                string relative = file.Substring(source.Length);
-                string zipname = relative.Replace(Path.DirectorySeparatorChar, '_') + ".zip";
-                string zip = Path.Combine(zips, zipname);
-                File.Delete(zip);
-                using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+                foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
                 {
-                    archive.CreateEntryFromFile(file, Path.GetFileName(file));
-                }
+                    string relative = file.Substring(source.Length);
+                    string zipname = relative.Replace(Path.DirectorySeparatorChar, '_') + ".zip";
+                    string zip = Path.Combine(zips, zipname);
+                    File.Delete(zip);
+                    using (ZipArchive archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+                    {
+                        archive.CreateEntryFromFile(file, Path.GetFileName(file));
+                    }
 
-                using (SHA1 sha1 = SHA1.Create())
-                {
                     list.Add(new ReleaseFileList
                     {
                         CDNRelativePath = zipname,
@@ -78,10 +77,7 @@ namespace MimeRioCdn
 
             foreach (string prefix in new[] { "", "10_" })
             {
-                using (FileStream fs = File.Create(Path.Combine(releases, prefix + "tempfile.bin")))
-                {
-                    Serializer.Serialize(fs, list);
-                }
+                ProtoSingletonHelper.ProtoSerializer(list, Path.Combine(releases, prefix + "tempfile.bin"));
                 File.WriteAllText(Path.Combine(releases, prefix + "spqr.bin"), version);
             }
         }

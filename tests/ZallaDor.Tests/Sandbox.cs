@@ -62,8 +62,9 @@ namespace ZallaDor.Tests
         /// </summary>
         public void AssertInstalled()
         {
-            string dir = Local(Info.CurrentPath);
-            Assert.Equal("1.0.0", Info.CurrentPathVersion);
+            InstallInfoProto info = Info;
+            string dir = Local(info.CurrentPath);
+            Assert.Equal("1.0.0", info.CurrentPathVersion);
             Assert.Equal(File.ReadAllText(Path.Combine(Source, "sub", "data.txt")), File.ReadAllText(Path.Combine(dir, "sub", "data.txt")));
             Assert.Equal("MimeRio started in " + dir + "\n", Awaited(Path.Combine(dir, "started.txt")));
         }

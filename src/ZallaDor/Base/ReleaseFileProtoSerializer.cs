@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
-using ProtoBuf;
 
 namespace ZallaDor.Base
 {
@@ -11,10 +9,7 @@ namespace ZallaDor.Base
         /// </summary>
         public static List<ReleaseFileList> DeserializeReleaseFileList(byte[] data)
         {
-            using (MemoryStream ms = new MemoryStream(data))
-            {
-                return Serializer.Deserialize<List<ReleaseFileList>>(ms);
-            }
+            return ProtoSingletonHelper.ProtoSerializer<List<ReleaseFileList>>(data);
         }
     }
 }
