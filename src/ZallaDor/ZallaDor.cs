@@ -143,7 +143,8 @@ namespace ZallaDor
 
             tryUninstall();
 
-            beginInstall();
+            // The install thread starts once the window and its controls exist.
+            Shown += (s, e) => beginInstall();
         }
 
         protected void tryUninstall()

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using MimeRioCdn;
 using Xunit;
@@ -22,6 +23,7 @@ namespace ZallaDor.Tests
     public sealed class Sandbox : IDisposable
     {
         public static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory;
+        const int TimeLimit = 120000;
         public readonly string Home = Temp();
         public readonly string Source, Cdn, Root, Key;
         public readonly CdnServer Server;
@@ -120,7 +122,7 @@ namespace ZallaDor.Tests
             using (p)
             {
                 var output = p.StandardOutput.ReadToEndAsync();
-                bool exited = p.WaitForExit(120000);
+                bool exited = p.WaitForExit(TimeLimit);
                 if (!exited)
                     p.Kill();
                 Assert.True(exited, "ZallaDor did not close");
@@ -128,11 +130,24 @@ namespace ZallaDor.Tests
             }
         }
 
+        /// <summary>
+        /// Reads the driver's lines until this one comes; fails, and ends the process, after the same two minutes as Finish.
+        /// </summary>
         public static void Await(Process p, string line)
         {
+            Stopwatch watch = Stopwatch.StartNew();
             string read;
-            while ((read = p.StandardOutput.ReadLine()) != line)
+            do
+            {
+                Task<string> next = p.StandardOutput.ReadLineAsync();
+                bool came = next.Wait(Math.Max(0, TimeLimit - (int)watch.ElapsedMilliseconds));
+                if (!came)
+                    p.Kill();
+                Assert.True(came, "ZallaDor did not print " + line);
+                read = next.Result;
                 Assert.NotNull(read);
+            }
+            while (read != line);
         }
 
         /// <summary>
