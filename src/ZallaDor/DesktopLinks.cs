@@ -465,10 +465,12 @@ namespace ZallaDor
 				{
 					byte[] data = new byte[infile.Length];
 					infile.Read(data, 0, data.Length);
-					FileStream outfile = new FileStream(IconPath, FileMode.OpenOrCreate);
-					outfile.Write(data, 0, data.Length);
-					outfile.Flush();
-					outfile.Close();
+					using (FileStream outfile = new FileStream(IconPath, FileMode.Create))
+					{
+						outfile.Write(data, 0, data.Length);
+						outfile.Flush();
+						outfile.Close();
+					}
 				}
 			}
 			catch (Exception)

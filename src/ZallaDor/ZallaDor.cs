@@ -159,6 +159,7 @@ namespace ZallaDor
                 }
 
                 object o = key.GetValue("QuietUninstallString");
+                key.Close();
 
                 if (o != null)
                 {
@@ -635,11 +636,15 @@ namespace ZallaDor
             if (_ftprunning == true)
             {
                 _ftprunning = false;
+                // Messages are handled while waiting, so that the install thread's Invoke calls go through and it reaches its cancel check; Cancel is off meanwhile.
+                setButtonEnabled(butCancel, false);
                 while( !_ftpdone && max_wait < 60)
                 {
+                    Application.DoEvents();
                     Thread.Sleep(50);
                     max_wait++;
                 }
+                setButtonEnabled(butCancel, true);
 
                 setLabelText(lbStatus, "Canceled. Ready to Install...");
                 setButtonEnabled(butNext, true);
@@ -904,7 +909,7 @@ namespace ZallaDor
                 try
                 {
                     setLabelText(lbStatus, "Clearing: "+f);
-                    progress(i, alldir.Length);
+                    progress(++i, alldir.Length);
                     clearFolder(f);
                 }
                 catch (Exception)
@@ -931,7 +936,7 @@ namespace ZallaDor
                 try
                 {
                     setLabelText(lbStatus, "Clearing: " + f);
-                    progress(i, alldir.Length);
+                    progress(++i, alldir.Length);
                     clearFolder(f);
                 }
                 catch (Exception)
@@ -999,7 +1004,7 @@ namespace ZallaDor
             {
                 InstallInfoProto ii = ProtoSingletonHelper.ProtoSerializer<InstallInfoProto>(File.ReadAllBytes(savFile));
 
-                if (!string.IsNullOrEmpty(ii.LastKnownGood) && !Directory.Exists(ii.LastKnownGood))
+                if (string.IsNullOrEmpty(ii.LastKnownGood) || !Directory.Exists(ii.LastKnownGood))
                 {
                     MessageBox.Show("Did not find MimeRio rollback directory", "Rollback MimeRio", MessageBoxButtons.OK);
                     return false;
@@ -1395,6 +1400,15 @@ namespace ZallaDor
 
                         if (trys < 3)
                         {
+                            // ExtractToDirectory overwrites nothing: the part of the file that it wrote goes first.
+                            try
+                            {
+                                File.Delete(newdir + a.RelativePath);
+                            }
+                            catch
+                            {
+                            }
+
                             //try to redownload
                             string ret = RedownloadFile(relver, a);
 
@@ -1576,7 +1590,7 @@ namespace ZallaDor
 
             setLabelText(lbStatus, "Creating Icons and startup");
 
-            string mystubconf = Environment.CurrentDirectory;
+            string mystubconf = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
             mystubconf += "\\" + "ZallaDor.exe";
 
             Program.Log("Creating links / icons");
@@ -1718,7 +1732,8 @@ namespace ZallaDor
             string uninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
             RegistryKey rk = Registry.CurrentUser.OpenSubKey(uninstallKey, true);
             RegistryKey skey = rk.OpenSubKey(apllicationName);
-            if (skey != null) rk.DeleteSubKey(apllicationName);
+            if (skey != null) { skey.Close(); rk.DeleteSubKey(apllicationName); }
+            rk.Close();
         }
 
         public void RegisterControlPanelProgram(string appName,string installLocation,string displayicon, string uninstallString,string publisher,string version)
@@ -1736,6 +1751,8 @@ namespace ZallaDor
                 sk1.SetValue("UninstallString", uninstallString, RegistryValueKind.ExpandString);
                 sk1.SetValue("DisplayVersion", version, RegistryValueKind.String);
                 sk1.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"), RegistryValueKind.String);
+                sk1.Close();
+                rk.Close();
             }
             catch (Exception ex)
             {

@@ -3,7 +3,7 @@
 //   Form.Control        click the button once it is visible and enabled
 //   Form.Control=text   type text into it
 //   Form.Control?text   wait until it is visible and its text starts with text
-//   Form.Close          close the window
+//   Form.Close          close the window (".Close": a message box, which has no name)
 //   Form.^+S            press Ctrl+Shift+S in the window
 //   wait                wait for a line on standard input
 // It prints "done N" after the Nth step.

@@ -93,8 +93,15 @@ namespace ZallaDor.Tests
             using (Sandbox box = new Sandbox())
             {
                 box.Server.Delay = 1000;
+                string spqr = "ZallaDor.lbStatus?Downloading: " + Path.Combine(box.Home, ".local", "share") + "\\MimeRio\\download\\spqr.bin";
 
-                box.Run("ZallaDor.lbStatus?Download (1/2)", "ZallaDor.butCancel", "ZallaDor.lbStatus?Canceled. Ready to Install...", "ZallaDor.butCancel");
+                Process p = box.Start(Path.Combine(Sandbox.Bin, "Driver.exe"), Sandbox.Bin, spqr, "ZallaDor.butCancel", "ZallaDor.lbStatus?Canceled. Ready to Install...",
+                    "ZallaDor.butNext", "ZallaDor.lbStatus?Download (1/2)", "ZallaDor.butCancel", "ZallaDor.lbStatus?Canceled. Ready to Install...", "ZallaDor.butCancel");
+                Sandbox.Await(p, "done 2");
+                Stopwatch canceling = Stopwatch.StartNew();
+                Sandbox.Await(p, "done 3");
+                Assert.True(canceling.ElapsedMilliseconds < 2500, "the window waited " + canceling.ElapsedMilliseconds + " ms for the install to stop");
+                Sandbox.Finish(p);
 
                 Assert.Equal(new[] { "download" }, Folders(box));
                 Assert.Empty(Directory.GetFiles(box.Root, "*", SearchOption.AllDirectories));
@@ -147,6 +154,10 @@ namespace ZallaDor.Tests
                 box.AssertInstalled();
                 Assert.NotEqual(first, Sandbox.Local(box.Info.CurrentPath));
                 Assert.False(Directory.Exists(first));
+                Assert.True(File.Exists(Path.Combine(box.Root, "ZallaDor.exe")));
+
+                Sandbox.Finish(box.Start(Path.Combine(box.Root, "ZallaDor.exe"), box.Home));
+                box.AssertInstalled();
                 Assert.True(File.Exists(Path.Combine(box.Root, "ZallaDor.exe")));
             }
         }

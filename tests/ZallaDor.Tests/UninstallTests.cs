@@ -45,6 +45,12 @@ namespace ZallaDor.Tests
         {
             using (Sandbox box = new Sandbox())
             {
+                box.Run();
+                InstallInfoProto only = box.Info;
+                box.Run("-u", "formUninstallChoices.butRollBack", ".Close");
+                Assert.Equal(only.CurrentPath, box.Info.CurrentPath);
+                Assert.True(Directory.Exists(Sandbox.Local(only.CurrentPath)));
+
                 InstallInfoProto before = Installed(box);
 
                 box.Run("-u", "formUninstallChoices.butRollBack");

@@ -159,6 +159,9 @@ namespace WinForms.Controls
 					g.Clip = regionNotFilled;
 					g.DrawString(Text, Font, textBrush, this.ClientRectangle, stringFormat);
 				}
+
+				regionFilled.Dispose();
+				regionNotFilled.Dispose();
 			}
 		}
 
