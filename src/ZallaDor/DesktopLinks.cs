@@ -13,7 +13,7 @@ namespace ZallaDor
 	{
 		static string _desktoplink;
 		static string _rootdir;
-		static string _starmenulink;
+		static string _startmenulink;
 		static string _installerstub;
 		static string _iconpath;
 		static string _error;
@@ -94,13 +94,13 @@ namespace ZallaDor
 		{
 			get
 			{
-				if (String.IsNullOrEmpty(_starmenulink))
+				if (String.IsNullOrEmpty(_startmenulink))
 				{
-					_starmenulink = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
-					_starmenulink += c_MimeRioLinkFileName;
+					_startmenulink = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
+					_startmenulink += c_MimeRioLinkFileName;
 				}
 
-				return _starmenulink;
+				return _startmenulink;
 			}
 		}
 
@@ -145,7 +145,7 @@ namespace ZallaDor
 			}
 		}
 
-		public static bool CreateDekstopLink()
+		public static bool CreateDesktopLink()
 		{
 			try
 			{
@@ -397,7 +397,7 @@ namespace ZallaDor
 					if (!oldlink.AppUserModelID.Equals(c_MimeRioUserModelID))
 					{
 						UnPinDesktopLink();
-						DesktopLinks.CreateDekstopLink();
+						DesktopLinks.CreateDesktopLink();
 						DesktopLinks.PinDesktopLink();
 					}
 				}

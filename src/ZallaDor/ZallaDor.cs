@@ -1646,7 +1646,7 @@ namespace ZallaDor
                 return false;
             }
 
-            if (!DesktopLinks.CreateDekstopLink())
+            if (!DesktopLinks.CreateDesktopLink())
             {
                 string e = "Could not install ZallaDor";
                 e=e+" "+DesktopLinks.Error;
@@ -1727,12 +1727,12 @@ namespace ZallaDor
             return true;
         }
 
-        public static void RemoveControlPanelProgram(string apllicationName)
+        public static void RemoveControlPanelProgram(string applicationName)
         {
             string uninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
             RegistryKey rk = Registry.CurrentUser.OpenSubKey(uninstallKey, true);
-            RegistryKey skey = rk.OpenSubKey(apllicationName);
-            if (skey != null) { skey.Close(); rk.DeleteSubKey(apllicationName); }
+            RegistryKey skey = rk.OpenSubKey(applicationName);
+            if (skey != null) { skey.Close(); rk.DeleteSubKey(applicationName); }
             rk.Close();
         }
 

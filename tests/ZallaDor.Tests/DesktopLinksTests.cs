@@ -33,7 +33,7 @@ namespace ZallaDor.Tests
         [Fact]
         public void MakesAndDeletesTheThreeLinksAndKeepsTheLastError()
         {
-            Assert.True(DesktopLinks.CreateDekstopLink() && DesktopLinks.CreateStartMenuLink() && DesktopLinks.CreateStartMenuSubLinks());
+            Assert.True(DesktopLinks.CreateDesktopLink() && DesktopLinks.CreateStartMenuLink() && DesktopLinks.CreateStartMenuSubLinks());
             Assert.StartsWith(Desktop, DesktopLinks.DesktopLink);
             foreach (string path in new[] { DesktopLinks.DesktopLink, DesktopLinks.StartMenuLink, DesktopLinks.StartMenuSubLink })
             {
@@ -46,11 +46,11 @@ namespace ZallaDor.Tests
             Assert.False(File.Exists(DesktopLinks.DesktopLink) || File.Exists(DesktopLinks.StartMenuLink) || Directory.Exists(DesktopLinks.StartMenuSubDirectory));
 
             Directory.Delete(Desktop);
-            Assert.False(DesktopLinks.CreateDekstopLink());
+            Assert.False(DesktopLinks.CreateDesktopLink());
             string error = DesktopLinks.Error;
             Assert.NotEqual("", error);
             Directory.CreateDirectory(Desktop);
-            Assert.True(DesktopLinks.CreateDekstopLink());
+            Assert.True(DesktopLinks.CreateDesktopLink());
             Assert.Equal(error, DesktopLinks.Error);
         }
 
