@@ -164,9 +164,9 @@ namespace ZallaDor
 				link.AppUserModelID = c_MimeRioUserModelID;
 				link.Save(DesktopLink);
 			}
-			catch (Exception error1)
+			catch (Exception error)
 			{
-				_error = error1.Message;
+				_error = error.Message;
 				return false;
 			}
 
@@ -188,9 +188,9 @@ namespace ZallaDor
 				link.AppUserModelID = c_MimeRioUserModelID;
 				link.Save(StartMenuLink);
 			}
-			catch (Exception error1)
+			catch (Exception error)
 			{
-				_error = error1.Message;
+				_error = error.Message;
 				return false;
 			}
 
@@ -282,9 +282,9 @@ namespace ZallaDor
 				link.AppUserModelID = c_MimeRioUserModelID;
 				link.Save(StartMenuSubLink);
 			}
-			catch (Exception error1)
+			catch (Exception error)
 			{
-				_error = error1.Message;
+				_error = error.Message;
 				return false;
 			}
 
@@ -301,9 +301,9 @@ namespace ZallaDor
 					File.Delete(DesktopLink);
 				}
 			}
-			catch (Exception error1)
+			catch (Exception error)
 			{
-				_error = error1.Message;
+				_error = error.Message;
 				return false;
 			}
 
@@ -321,9 +321,9 @@ namespace ZallaDor
 					File.Delete(StartMenuLink);
 				}
 			}
-			catch (Exception error1)
+			catch (Exception error)
 			{
-				_error = error1.Message;
+				_error = error.Message;
 				return false;
 			}
 
@@ -339,9 +339,9 @@ namespace ZallaDor
 					File.Delete(InstallerStub);
 				}
 			}
-			catch (Exception error1)
+			catch (Exception error)
 			{
-				_error = error1.Message;
+				_error = error.Message;
 				return false;
 			}
 
@@ -357,9 +357,9 @@ namespace ZallaDor
 					File.Delete(IconPath);
 				}
 			}
-			catch (Exception error1)
+			catch (Exception error)
 			{
-				_error = error1.Message;
+				_error = error.Message;
 				return false;
 			}
 
@@ -421,9 +421,9 @@ namespace ZallaDor
 				}
 
 			}
-			catch (Exception error1)
+			catch (Exception error)
 			{
-				_error = error1.Message;
+				_error = error.Message;
 				return false;
 			}
 

@@ -692,7 +692,7 @@ namespace ZallaDor
             beginInstall();
         }
 
-        private void Form1_KeyDown(object sender, KeyEventArgs e)
+        private void ZallaDor_KeyDown(object sender, KeyEventArgs e)
         {
             if (e.Control && e.Shift && e.KeyCode == Keys.S)
             {
@@ -1122,14 +1122,14 @@ namespace ZallaDor
                 }
             }
 
-            string usbupdateexe = DesktopLinks.RootDirectory + "\\" + "Update.exe";
+            string updateexe = DesktopLinks.RootDirectory + "\\" + "Update.exe";
             string savFile = DesktopLinks.RootDirectory + "\\" + "sgin.bin";
 
-            if (File.Exists(usbupdateexe))
+            if (File.Exists(updateexe))
             {
                 try
                 {
-                    File.Delete(usbupdateexe);
+                    File.Delete(updateexe);
                 }
                 catch (Exception)
                 {
@@ -1178,11 +1178,11 @@ namespace ZallaDor
                 return false;
             }
 
-            byte[] protoreadonly = null;
+            byte[] protobytes = null;
 
             try
             {
-                protoreadonly = File.ReadAllBytes(dlproto);
+                protobytes = File.ReadAllBytes(dlproto);
             }
             catch (Exception e)
             {
@@ -1194,7 +1194,7 @@ namespace ZallaDor
 
             try
             {
-                rel = ReleaseFileProtoSerializer.DeserializeReleaseFileList(protoreadonly);
+                rel = ReleaseFileProtoSerializer.DeserializeReleaseFileList(protobytes);
             }
             catch (Exception e)
             {
@@ -1590,18 +1590,18 @@ namespace ZallaDor
 
             setLabelText(lbStatus, "Creating Icons and startup");
 
-            string mystubconf = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
-            mystubconf += "\\" + "ZallaDor.exe";
+            string runningexe = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            runningexe += "\\" + "ZallaDor.exe";
 
             Program.Log("Creating links / icons");
 
-            string mystubsrc = DesktopLinks.RootDirectory + "\\" + "MimeRio_Icon.ico";
+            string oldiconfile = DesktopLinks.RootDirectory + "\\" + "MimeRio_Icon.ico";
 
-            if (File.Exists(mystubsrc))
+            if (File.Exists(oldiconfile))
             {
                 try
                 {
-                    File.Delete(mystubsrc);
+                    File.Delete(oldiconfile);
                 }
                 catch
                 {
@@ -1625,7 +1625,7 @@ namespace ZallaDor
 
             // The stub that runs this install from the root folder stays where it is.
             string sep = Path.DirectorySeparatorChar.ToString();
-            bool runningstub = mystubconf.Replace("\\", sep).Equals(DesktopLinks.InstallerStub.Replace("\\", sep), StringComparison.InvariantCultureIgnoreCase);
+            bool runningstub = runningexe.Replace("\\", sep).Equals(DesktopLinks.InstallerStub.Replace("\\", sep), StringComparison.InvariantCultureIgnoreCase);
 
             if (!runningstub)
             {
@@ -1636,7 +1636,7 @@ namespace ZallaDor
             {
                 if (!runningstub)
                 {
-                    File.Copy(mystubconf, DesktopLinks.InstallerStub);
+                    File.Copy(runningexe, DesktopLinks.InstallerStub);
                 }
             }
             catch (Exception)
