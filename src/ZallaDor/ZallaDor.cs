@@ -326,7 +326,7 @@ namespace ZallaDor
 
         private void progress(long current, long total)
         {
-            int percent = (int)(((float)current / (float)total) * 100.0);
+            int percent = (int)(((float)current / total) * 100.0);
 
             if (_lastpercent == percent)
             {
@@ -1067,9 +1067,7 @@ namespace ZallaDor
 
             Program.Log("Re-Download file: " + location);
 
-            string res = FileDownloader.DownLoadFile(location, DesktopLinks.DownloadDirectory, null, _ftpuser, _ftppassword);
-
-            return res;
+            return FileDownloader.DownLoadFile(location, DesktopLinks.DownloadDirectory, null, _ftpuser, _ftppassword);
         }
 
         protected bool NewInstall()
